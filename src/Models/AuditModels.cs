@@ -6,28 +6,6 @@ using System.Text.Json.Serialization;
 namespace PKI_Auditor.Models
 {
     /// <summary>
-    /// Represents the result of an audit control execution
-    /// </summary>
-    public class AuditControlResult
-    {
-        public string ControlNumber { get; set; } = string.Empty;
-        public string ControlName { get; set; } = string.Empty;
-        public string PowerShellCommand { get; set; } = string.Empty;
-        public ControlStatus Status { get; set; }
-        public string Justification { get; set; } = string.Empty;
-        public List<string> RecommendedAction { get; set; } = new();
-        public string TargetCA { get; set; } = string.Empty;
-        /// <summary>
-        /// Local time, taken when the object is created rather than when the control finishes.
-        /// </summary>
-        public DateTime ExecutionTime { get; set; } = DateTime.Now;
-        /// <summary>
-        /// Results default to Medium unless a control sets another severity.
-        /// </summary>
-        public Severity Severity { get; set; } = Severity.Medium;
-    }
-
-    /// <summary>
     /// Represents a Certificate Authority discovered in AD
     /// </summary>
     public class CertificateAuthority

@@ -286,6 +286,83 @@ namespace PKI_Auditor.Services
         }
 
         /// <summary>
+        /// CA-TEMPLATE-004 settings: {"ProhibitedCSPs": [...], "ApprovedCSPs": [...]}. A missing
+        /// list keeps its default: Microsoft Base Cryptographic Provider v1.0 prohibited, and no
+        /// approved list, so any CSP that is not prohibited passes.
+        /// </summary>
+        private (List<string> prohibitedCSPs, List<string> approvedCSPs) GetCSPValidationSettingsFromParameters()
+        {
+            var prohibitedCSPs = new List<string> { "Microsoft Base Cryptographic Provider v1.0" };
+            var approvedCSPs = new List<string>();
+
+            var value = ReadParameterFromFile("CA-TEMPLATE-004", "CSP settings (prohibited: Microsoft Base Cryptographic Provider v1.0, approved: any)",
+                v => v.ValueKind == JsonValueKind.Object);
+            if (value == null)
+            {
+                return (prohibitedCSPs, approvedCSPs);
+            }
+
+            if (value.Value.TryGetProperty("ProhibitedCSPs", out var prohibited) && prohibited.ValueKind == JsonValueKind.Array)
+            {
+                prohibitedCSPs = ReadParameterStrings(prohibited);
+            }
+            if (value.Value.TryGetProperty("ApprovedCSPs", out var approved) && approved.ValueKind == JsonValueKind.Array)
+            {
+                approvedCSPs = ReadParameterStrings(approved);
+            }
+
+            Console.WriteLine($"Read CSP settings from parameters.json: prohibited [{string.Join(", ", prohibitedCSPs)}], approved [{string.Join(", ", approvedCSPs)}]");
+            return (prohibitedCSPs, approvedCSPs);
+        }
+
+        // Helper method to read pKIDefaultCSPs of each template from the CA-CONFIG-006 JSON
+        private List<TemplateCSP> ParseTemplateCSPsFromJson(string jsonContent)
+        {
+            return ReadTemplateAttributeFromJson(jsonContent, "pKIDefaultCSPs")
+                .Select(t => new TemplateCSP { TemplateName = t.TemplateName, CSP = t.Value })
+                .ToList();
+        }
+
+        /// <summary>
+        /// CA-TEMPLATE-005 settings: {"Enabled": true|false, "ExclusionList": [...]}. Enabled with an
+        /// empty exclusion list when they cannot be read.
+        /// </summary>
+        private (bool isEnabled, List<string> exclusionList) GetTemplateEnrolleeSuppliesSubjectSettingsFromParameters()
+        {
+            var isEnabled = true;
+            var exclusionList = new List<string>();
+
+            var value = ReadParameterFromFile("CA-TEMPLATE-005", "enrollee supplies subject settings (enabled, no exclusions)",
+                v => v.ValueKind == JsonValueKind.Object);
+            if (value == null)
+            {
+                return (isEnabled, exclusionList);
+            }
+
+            if (value.Value.TryGetProperty("Enabled", out var enabled) &&
+                (enabled.ValueKind == JsonValueKind.True || enabled.ValueKind == JsonValueKind.False))
+            {
+                isEnabled = enabled.GetBoolean();
+            }
+            if (value.Value.TryGetProperty("ExclusionList", out var exclusions) && exclusions.ValueKind == JsonValueKind.Array)
+            {
+                exclusionList = ReadParameterStrings(exclusions);
+            }
+
+            Console.WriteLine($"Read enrollee supplies subject settings from parameters.json: Enabled={isEnabled}, ExclusionList=[{string.Join(", ", exclusionList)}]");
+            return (isEnabled, exclusionList);
+        }
+
+        // Helper method to read CT_FLAG_ENROLLEE_SUPPLIES_SUBJECT (0x1 of msPKI-Certificate-Name-Flag)
+        // of each template from the CA-CONFIG-006 JSON
+        private List<TemplateEnrolleeSuppliesSubject> ParseTemplateEnrolleeSuppliesSubjectFromJson(string jsonContent)
+        {
+            return ReadTemplateDwordAttributeFromJson(jsonContent, "msPKI-Certificate-Name-Flag")
+                .Select(t => new TemplateEnrolleeSuppliesSubject { TemplateName = t.TemplateName, HasEnrolleeSuppliesSubject = (t.Value & 1) != 0 })
+                .ToList();
+        }
+
+        /// <summary>
         /// Parse template configuration from CA-CONFIG-006 evidence file
         /// </summary>
         private List<string> ParseTemplateConfigurationFromEvidence(string evidenceContent)

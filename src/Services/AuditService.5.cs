@@ -711,6 +711,27 @@ namespace PKI_Auditor.Services
             }
         }
 
+        /// <summary>
+        /// Saves a downloaded CRL as Audit-Results/CA-OPS-008-{caName}{suffix}.crl under the working
+        /// directory, as SaveDownloadedAiaCertificate saves certificates. Errors are only printed.
+        /// </summary>
+        private async Task SaveDownloadedCRL(string caName, byte[] crlData, string suffix = "")
+        {
+            try
+            {
+                string auditResultsDir = Path.Combine(Directory.GetCurrentDirectory(), "Audit-Results");
+                Directory.CreateDirectory(auditResultsDir);
+
+                string filePath = Path.Combine(auditResultsDir, $"CA-OPS-008-{caName}{suffix}.crl");
+                await File.WriteAllBytesAsync(filePath, crlData);
+                Console.WriteLine($"Downloaded CRL saved: {filePath}");
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Warning: Failed to save downloaded CRL for {caName}: {ex.Message}");
+            }
+        }
+
         private async Task<AuditControlResult> RunCRLDownloadValidationAudit(CertificateAuthority ca)
         {
             var startTime = DateTime.Now;

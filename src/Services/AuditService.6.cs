@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.IO;
 using System.Management;
 using PKI_Auditor.Models;
-using PKI_Auditor.Helpers;
 
 namespace PKI_Auditor.Services
 {
@@ -303,6 +302,93 @@ namespace PKI_Auditor.Services
         }
 
         return result;
+    }
+
+    // Helper method to read one attribute's Value text for each template of the CA-CONFIG-006 JSON.
+    // Templates without the attribute are skipped. Malformed JSON throws, and each control turns
+    // that into an Error result.
+    private List<(string TemplateName, string Value)> ReadTemplateAttributeFromJson(string jsonContent, string attributeName)
+    {
+        var values = new List<(string TemplateName, string Value)>();
+        using var document = JsonDocument.Parse(jsonContent);
+
+        // ConvertTo-Json writes a single template as an object rather than a one-item array
+        var templates = document.RootElement.ValueKind == JsonValueKind.Array
+            ? document.RootElement.EnumerateArray().ToList()
+            : new List<JsonElement> { document.RootElement };
+
+        foreach (var template in templates)
+        {
+            if (template.ValueKind == JsonValueKind.Object &&
+                template.TryGetProperty("TemplateName", out var nameElement) && nameElement.ValueKind == JsonValueKind.String &&
+                template.TryGetProperty("Attributes", out var attributes) && attributes.ValueKind == JsonValueKind.Object &&
+                attributes.TryGetProperty(attributeName, out var attribute) && attribute.ValueKind == JsonValueKind.Object &&
+                attribute.TryGetProperty("Value", out var valueElement) && valueElement.ValueKind == JsonValueKind.String &&
+                !string.IsNullOrEmpty(nameElement.GetString()))
+            {
+                values.Add((nameElement.GetString()!, valueElement.GetString() ?? ""));
+            }
+        }
+
+        return values;
+    }
+
+    // Helper method to read a DWORD attribute, written as certutil writes it ("0x800 (2048)"), for
+    // each template. Only the decimal in parentheses is used, as ProcessTemplateObject reads flags.
+    private List<(string TemplateName, int Value)> ReadTemplateDwordAttributeFromJson(string jsonContent, string attributeName)
+    {
+        var values = new List<(string TemplateName, int Value)>();
+        foreach (var (templateName, value) in ReadTemplateAttributeFromJson(jsonContent, attributeName))
+        {
+            var match = Regex.Match(value, @"\((\d+)\)");
+            if (match.Success && int.TryParse(match.Groups[1].Value, out int number))
+            {
+                values.Add((templateName, number));
+            }
+        }
+
+        return values;
+    }
+
+    /// <summary>
+    /// Reads one key of parameters.json from the working directory for the setting readers. Returns
+    /// null, after the same warnings the other readers print, when the file is missing or
+    /// unreadable, the key is absent or its value fails isValid; the reader then uses its default.
+    /// </summary>
+    private JsonElement? ReadParameterFromFile(string key, string defaultText, Func<JsonElement, bool> isValid)
+    {
+        try
+        {
+            var parametersPath = Path.Combine(Directory.GetCurrentDirectory(), "parameters.json");
+            if (!File.Exists(parametersPath))
+            {
+                Console.WriteLine($"Warning: parameters.json not found, using default {defaultText}");
+                return null;
+            }
+
+            var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(parametersPath));
+            if (parameters != null && parameters.TryGetValue(key, out var value) && isValid(value))
+            {
+                return value;
+            }
+
+            Console.WriteLine($"Warning: {key} parameter not found or invalid, using default {defaultText}");
+            return null;
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Warning: Failed to read parameters.json: {ex.Message}, using default {defaultText}");
+            return null;
+        }
+    }
+
+    // Helper method to read the string items of a parameters.json array, skipping other items
+    private static List<string> ReadParameterStrings(JsonElement array)
+    {
+        return array.EnumerateArray()
+            .Where(item => item.ValueKind == JsonValueKind.String)
+            .Select(item => item.GetString() ?? "")
+            .ToList();
     }
 
     // Helper method to find control evidence file

@@ -1,4 +1,3 @@
-using PKI_Auditor.Constants;
 using PKI_Auditor.Models;
 
 namespace PKI_Auditor.Services;
@@ -743,5 +742,271 @@ public partial class AuditService : IAuditService
             Console.WriteLine($"Warning: Failed to read parameters.json: {ex.Message}, using default template validation setting (true)");
             return true;
         }
+    }
+
+    /// <summary>
+    /// CA-TEMPLATE-002 threshold: a number, 2048 when it cannot be read.
+    /// </summary>
+    private int GetTemplateKeySizeThresholdFromParameters()
+    {
+        var value = ReadParameterFromFile("CA-TEMPLATE-002", "template key size threshold of 2048 bits",
+            v => v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetInt32(out _));
+        if (value == null)
+        {
+            return 2048;
+        }
+
+        var threshold = value.Value.GetInt32();
+        Console.WriteLine($"Read template key size threshold from parameters.json: {threshold} bits");
+        return threshold;
+    }
+
+    // Helper method to read msPKI-Minimal-Key-Size of each template from the CA-CONFIG-006 JSON
+    private List<TemplateKeySize> ParseTemplateKeySizesFromJson(string jsonContent)
+    {
+        return ReadTemplateDwordAttributeFromJson(jsonContent, "msPKI-Minimal-Key-Size")
+            .Select(t => new TemplateKeySize { TemplateName = t.TemplateName, KeySize = t.Value })
+            .ToList();
+    }
+
+    /// <summary>
+    /// CA-TEMPLATE-003 prohibited schema versions: an array of numbers, [1] when it cannot be read.
+    /// An empty array prohibits none.
+    /// </summary>
+    private List<int> GetTemplateSchemaVersionsFromParameters()
+    {
+        var value = ReadParameterFromFile("CA-TEMPLATE-003", "prohibited template schema versions (1)",
+            v => v.ValueKind == System.Text.Json.JsonValueKind.Array);
+        if (value == null)
+        {
+            return new List<int> { 1 };
+        }
+
+        var versions = value.Value.EnumerateArray()
+            .Where(item => item.ValueKind == System.Text.Json.JsonValueKind.Number && item.TryGetInt32(out _))
+            .Select(item => item.GetInt32())
+            .ToList();
+        Console.WriteLine($"Read prohibited template schema versions from parameters.json: {string.Join(", ", versions)}");
+        return versions;
+    }
+
+    // Helper method to read msPKI-Template-Schema-Version of each template from the CA-CONFIG-006 JSON
+    private List<TemplateSchemaVersion> ParseTemplateSchemaVersionsFromJson(string jsonContent)
+    {
+        return ReadTemplateDwordAttributeFromJson(jsonContent, "msPKI-Template-Schema-Version")
+            .Select(t => new TemplateSchemaVersion { TemplateName = t.TemplateName, SchemaVersion = t.Value })
+            .ToList();
+    }
+
+    /// <summary>
+    /// CA-OPS-009: the CA's AuditFilter must have every bit of the expected value set.
+    /// </summary>
+    private async Task<AuditControlResult> RunAuditFilterValidationAudit(CertificateAuthority ca)
+    {
+        var startTime = DateTime.Now;
+        var expectedFilter = GetAuditFilterFromParameters();
+
+        var result = new AuditControlResult
+        {
+            ControlId = "CA-OPS-009",
+            ControlName = "CA Audit Filter Validation",
+            Severity = Severity.High,
+            ExpectedResult = $"CA audit filter should enable every audit category of {expectedFilter}",
+            CertificateAuthority = ca.Name
+        };
+
+        try
+        {
+            var output = await _certUtilService.ExecuteCertUtilCommand(ca.ComputerName, "-getreg CA\\AuditFilter", ca.ConnectivityMethod);
+
+            // certutil prints the DWORD as "AuditFilter REG_DWORD = 7f (127)"; the decimal is read.
+            var match = System.Text.RegularExpressions.Regex.Match(output, @"AuditFilter\s+REG_DWORD\s*=.*\((\d+)\)");
+            if (!match.Success)
+            {
+                result.Status = ControlStatus.Error;
+                result.Evidence = $"No AuditFilter value found in certutil output for {ca.Name}:{Environment.NewLine}{output}";
+                result.Recommendation = "Check that certutil -getreg CA\\AuditFilter runs on the CA server.";
+                result.ExecutionDuration = DateTime.Now - startTime;
+                SaveControlEvidence(result);
+                return result;
+            }
+
+            var actualFilter = int.Parse(match.Groups[1].Value);
+            var isCompliant = (actualFilter & expectedFilter) == expectedFilter;
+
+            var evidenceBuilder = new System.Text.StringBuilder();
+            evidenceBuilder.AppendLine($"CA Audit Filter Analysis for {ca.Name}:");
+            evidenceBuilder.AppendLine($"  AuditFilter: {actualFilter}");
+            evidenceBuilder.AppendLine($"  Expected: {expectedFilter} (from parameters.json)");
+            evidenceBuilder.AppendLine($"  Overall: {(isCompliant ? "COMPLIANT" : "NON-COMPLIANT")}");
+            evidenceBuilder.AppendLine();
+            evidenceBuilder.AppendLine("certutil output:");
+            evidenceBuilder.AppendLine(output);
+
+            result.Evidence = evidenceBuilder.ToString();
+            result.ExecutionDuration = DateTime.Now - startTime;
+
+            if (isCompliant)
+            {
+                result.Status = ControlStatus.Success;
+                result.Recommendation = $"CA audit filter {actualFilter} enables every expected audit category.";
+            }
+            else
+            {
+                result.Status = ControlStatus.Failure;
+                result.Recommendation = $"Set the CA audit filter to {expectedFilter} (found {actualFilter}): certutil -setreg CA\\AuditFilter {expectedFilter}";
+            }
+
+            SaveControlEvidence(result);
+            return result;
+        }
+        catch (Exception ex)
+        {
+            result.Status = ControlStatus.Error;
+            result.Evidence = $"Error reading CA audit filter: {ex.Message}";
+            result.Recommendation = "Check connectivity to the CA server and that certutil can read its registry.";
+            result.ExecutionDuration = DateTime.Now - startTime;
+            SaveControlEvidence(result);
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// CA-OPS-009 expected audit filter: a number, 127 (every category) when it cannot be read.
+    /// </summary>
+    private int GetAuditFilterFromParameters()
+    {
+        var value = ReadParameterFromFile("CA-OPS-009", "audit filter (127)",
+            v => v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetInt32(out _));
+        if (value == null)
+        {
+            return 127;
+        }
+
+        var auditFilter = value.Value.GetInt32();
+        Console.WriteLine($"Read audit filter from parameters.json: {auditFilter}");
+        return auditFilter;
+    }
+
+    /// <summary>
+    /// CA-OPS-010: only the allowed accounts may hold CA Administrator or Certificate Manager.
+    /// </summary>
+    private async Task<AuditControlResult> RunCAPermissionValidationAudit(CertificateAuthority ca)
+    {
+        var startTime = DateTime.Now;
+        var allowedAccounts = GetCAPermissionAccountsFromParameters();
+
+        var result = new AuditControlResult
+        {
+            ControlId = "CA-OPS-010",
+            ControlName = "CA Permission Validation",
+            Severity = Severity.Critical,
+            ExpectedResult = $"Only {string.Join(", ", allowedAccounts)} should hold CA Administrator or Certificate Manager",
+            CertificateAuthority = ca.Name
+        };
+
+        try
+        {
+            var output = await _certUtilService.ExecuteCertUtilCommand(ca.ComputerName, "-getreg CA\\Security", ca.ConnectivityMethod);
+
+            // Each permission line reads "Allow<TAB>rights<TAB>DOMAIN\account".
+            var allowLines = output.Split('\n')
+                .Select(line => line.Trim())
+                .Where(line => line.StartsWith("Allow"))
+                .ToList();
+
+            if (!allowLines.Any())
+            {
+                result.Status = ControlStatus.Error;
+                result.Evidence = $"No Allow entries found in certutil output for {ca.Name}:{Environment.NewLine}{output}";
+                result.Recommendation = "Check that certutil -getreg CA\\Security runs on the CA server.";
+                result.ExecutionDuration = DateTime.Now - startTime;
+                SaveControlEvidence(result);
+                return result;
+            }
+
+            var unauthorizedAccounts = new List<string>();
+            foreach (var line in allowLines)
+            {
+                var parts = line.Split('\t');
+                if (parts.Length < 3)
+                {
+                    continue;
+                }
+
+                var rights = parts[1];
+                var account = parts[2].Trim();
+                var accountName = account.Split('\\').Last();
+                var isPrivileged = rights.Contains("CA Administrator", StringComparison.OrdinalIgnoreCase) ||
+                                   rights.Contains("Certificate Manager", StringComparison.OrdinalIgnoreCase);
+                if (isPrivileged && !allowedAccounts.Contains(accountName, StringComparer.OrdinalIgnoreCase))
+                {
+                    unauthorizedAccounts.Add($"{account} ({rights})");
+                }
+            }
+
+            var isCompliant = !unauthorizedAccounts.Any();
+
+            var evidenceBuilder = new System.Text.StringBuilder();
+            evidenceBuilder.AppendLine($"CA Permission Analysis for {ca.Name}:");
+            evidenceBuilder.AppendLine($"  Allowed Accounts: {string.Join(", ", allowedAccounts)} (from parameters.json)");
+            evidenceBuilder.AppendLine();
+            evidenceBuilder.AppendLine("CA Permissions:");
+            foreach (var line in allowLines)
+            {
+                evidenceBuilder.AppendLine($"  {line.Replace('\t', ' ')}");
+            }
+            evidenceBuilder.AppendLine();
+            evidenceBuilder.AppendLine($"Unauthorized Accounts: {unauthorizedAccounts.Count}");
+            foreach (var account in unauthorizedAccounts)
+            {
+                evidenceBuilder.AppendLine($"  ✗ {account}");
+            }
+            evidenceBuilder.AppendLine($"  Overall: {(isCompliant ? "COMPLIANT" : "NON-COMPLIANT")}");
+
+            result.Evidence = evidenceBuilder.ToString();
+            result.ExecutionDuration = DateTime.Now - startTime;
+
+            if (isCompliant)
+            {
+                result.Status = ControlStatus.Success;
+                result.Recommendation = "Only allowed accounts hold CA Administrator or Certificate Manager permissions.";
+            }
+            else
+            {
+                result.Status = ControlStatus.Failure;
+                result.Recommendation = $"Remove CA Administrator and Certificate Manager permissions from: {string.Join(", ", unauthorizedAccounts)}";
+            }
+
+            SaveControlEvidence(result);
+            return result;
+        }
+        catch (Exception ex)
+        {
+            result.Status = ControlStatus.Error;
+            result.Evidence = $"Error reading CA permissions: {ex.Message}";
+            result.Recommendation = "Check connectivity to the CA server and that certutil can read its registry.";
+            result.ExecutionDuration = DateTime.Now - startTime;
+            SaveControlEvidence(result);
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// CA-OPS-010 accounts allowed to manage the CA: the names after the backslash, Administrators,
+    /// Domain Admins and Enterprise Admins when they cannot be read.
+    /// </summary>
+    private List<string> GetCAPermissionAccountsFromParameters()
+    {
+        var value = ReadParameterFromFile("CA-OPS-010", "CA permission accounts (Administrators, Domain Admins, Enterprise Admins)",
+            v => v.ValueKind == System.Text.Json.JsonValueKind.Array);
+        if (value == null)
+        {
+            return new List<string> { "Administrators", "Domain Admins", "Enterprise Admins" };
+        }
+
+        var accounts = ReadParameterStrings(value.Value);
+        Console.WriteLine($"Read CA permission accounts from parameters.json: {string.Join(", ", accounts)}");
+        return accounts;
     }
 }
