@@ -13,6 +13,7 @@ namespace PKI_Auditor.Tests;
 public sealed class WorkingDirectory : IDisposable
 {
     private readonly string _previous = Directory.GetCurrentDirectory();
+    private readonly Dictionary<string, string?> _previousVariables = new();
 
     public string Path { get; } = Directory.CreateTempSubdirectory("pki-auditor-").FullName;
 
@@ -42,8 +43,27 @@ public sealed class WorkingDirectory : IDisposable
         File.WriteAllText(System.IO.Path.Combine(AuditResults, fileName), content);
     }
 
+    /// <summary>Sets an environment variable until the test ends.</summary>
+    public void SetVariable(string name, string? value)
+    {
+        _previousVariables.TryAdd(name, Environment.GetEnvironmentVariable(name));
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    /// <summary>Writes the test's own LDIF domain and points the directory stand-in at it.</summary>
+    public void UseDirectory(string ldif)
+    {
+        var file = System.IO.Path.Combine(Path, "directory.ldif");
+        File.WriteAllText(file, ldif);
+        SetVariable("PKI_AUDITOR_DIRECTORY", file);
+    }
+
     public void Dispose()
     {
+        foreach (var (name, value) in _previousVariables)
+        {
+            Environment.SetEnvironmentVariable(name, value);
+        }
         Directory.SetCurrentDirectory(_previous);
         Directory.Delete(Path, recursive: true);
     }
