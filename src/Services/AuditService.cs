@@ -182,26 +182,32 @@ public partial class AuditService : IAuditService
         // Registry configuration audit
         var registryResult = await _certUtilService.GetCARegistryConfiguration(ca.Name, ca.ComputerName, ca.ConnectivityMethod);
         results.Add(registryResult);
+        SaveControlEvidence(registryResult);
 
         // Templates retrieval
         var templatesResult = await _certUtilService.GetCATemplates(ca.Name, ca.ComputerName, ca.ConnectivityMethod);
         results.Add(templatesResult);
+        SaveControlEvidence(templatesResult);
 
         // AIA retrieval
         var aiaResult = await _certUtilService.GetCAAuthorityInformationAccess(ca.Name, ca.ComputerName, ca.ConnectivityMethod);
         results.Add(aiaResult);
+        SaveControlEvidence(aiaResult);
 
         // CDP retrieval
         var cdpResult = await _certUtilService.GetCACRLDistributionPoint(ca.Name, ca.ComputerName, ca.ConnectivityMethod);
         results.Add(cdpResult);
+        SaveControlEvidence(cdpResult);
 
         // Policy INF retrieval
         var policyResult = await _certUtilService.GetCAPolicyInf(ca.Name, ca.ComputerName, ca.ConnectivityMethod);
         results.Add(policyResult);
+        SaveControlEvidence(policyResult);
 
         // PowerShell script execution
         var powershellResult = await _certUtilService.ExecutePowerShellScript(ca.Name, ca.ComputerName, ca.ConnectivityMethod);
         results.Add(powershellResult);
+        SaveControlEvidence(powershellResult);
 
         return results;
     }
@@ -216,6 +222,7 @@ public partial class AuditService : IAuditService
         // CertSvc Service Status
         var serviceResult = await _certUtilService.GetCertSvcServiceStatus(ca.Name, ca.ComputerName, ca.ConnectivityMethod);
         results.Add(serviceResult);
+        SaveControlEvidence(serviceResult);
 
         // Certificate expiration audit
         var expirationResult = await RunCertificateExpirationAudit(ca);

@@ -39,13 +39,21 @@ public static class TestDomain
         return ldif;
     }
 
-    /// <summary>A self-signed CA certificate, SHA-256 with RSA, valid for the given years from now.</summary>
-    public static X509Certificate2 CreateCACertificate(string name, int keySize = 2048, int years = 5)
+    /// <summary>
+    /// A self-signed CA certificate, SHA-256 with RSA, valid for five years from now, with AIA and
+    /// CDP extensions pointing at baseUrl/CertEnroll/{name}.crt and .crl when baseUrl is given.
+    /// </summary>
+    public static X509Certificate2 CreateCACertificate(string name, string? baseUrl = null)
     {
-        using var key = RSA.Create(keySize);
+        var key = RSA.Create(2048);
         var request = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-        return request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(years));
+        if (baseUrl != null)
+        {
+            request.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension(null, new[] { $"{baseUrl}/CertEnroll/{name}.crt" }));
+            request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension(new[] { $"{baseUrl}/CertEnroll/{name}.crl" }));
+        }
+        return request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(5));
     }
 }
