@@ -6,13 +6,6 @@ namespace PKI_Auditor.Tests;
 
 public class CAServerTests
 {
-    private static AuditService CreateAuditService()
-    {
-        var domainService = new DomainService();
-        return new AuditService(new CertificateAuthorityService(), new ConnectivityService(), new CertUtilService(),
-            new PrivilegeService(domainService), domainService);
-    }
-
     private static CertificateAuthority ServedCA() =>
         new() { Name = TestPki.CAName, ComputerName = TestPki.Computer, IsReachable = true, ConnectivityMethod = "PowerShell" };
 
@@ -24,7 +17,7 @@ public class CAServerTests
         var served = new CertificateAuthority { Name = TestPki.CAName, ComputerName = TestPki.Computer };
         var unknown = new CertificateAuthority { Name = TestPki.UnreachableCAName, ComputerName = "nohost" };
 
-        var results = await CreateAuditService().RunConnectivityTests(new List<CertificateAuthority> { served, unknown });
+        var results = await TestPki.CreateAuditService().RunConnectivityTests(new List<CertificateAuthority> { served, unknown });
 
         Assert.Equal(new[] { ("PKI-TEST-001", ControlStatus.Failure), ("PKI-TEST-002", ControlStatus.Success) },
             results.Where(r => r.CertificateAuthority == TestPki.CAName).Select(r => (r.ControlId, r.Status)));
@@ -39,7 +32,7 @@ public class CAServerTests
         using var directory = new WorkingDirectory();
         using var pki = new TestPki(directory);
 
-        var results = await CreateAuditService().RunConfigurationAudits(new List<CertificateAuthority> { ServedCA() });
+        var results = await TestPki.CreateAuditService().RunConfigurationAudits(new List<CertificateAuthority> { ServedCA() });
 
         var expectedIds = Enumerable.Range(1, 6).Select(n => $"CA-CONFIG-00{n}").Concat(Enumerable.Range(1, 10).Select(n => $"CA-OPS-{n:000}"));
         Assert.Equal(expectedIds, results.Select(r => r.ControlId));
@@ -75,7 +68,7 @@ public class CAServerTests
         using var directory = new WorkingDirectory();
         using var pki = new TestPki(directory, auditFilter, security);
 
-        var results = await CreateAuditService().RunConfigurationAudits(new List<CertificateAuthority> { ServedCA() });
+        var results = await TestPki.CreateAuditService().RunConfigurationAudits(new List<CertificateAuthority> { ServedCA() });
 
         var filter = results.Single(r => r.ControlId == "CA-OPS-009");
         var permissions = results.Single(r => r.ControlId == "CA-OPS-010");

@@ -4,6 +4,7 @@ using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using PKI_Auditor.Services;
 
 namespace PKI_Auditor.Tests;
 
@@ -30,6 +31,14 @@ public sealed class TestPki : IDisposable
     public string BaseUrl { get; }
     public X509Certificate2 Certificate { get; }
     public byte[] Crl { get; }
+
+    /// <summary>The audit service with the real services, created as Program creates them.</summary>
+    public static AuditService CreateAuditService()
+    {
+        var domainService = new DomainService();
+        return new AuditService(new CertificateAuthorityService(), new ConnectivityService(), new CertUtilService(),
+            new PrivilegeService(domainService), domainService);
+    }
 
     public static string RepositoryRoot
     {
