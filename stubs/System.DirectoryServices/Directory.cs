@@ -103,21 +103,18 @@ internal static class LdifDirectory
             ?? throw new COMException($"There is no such object on the server: {path}");
     }
 
-    /// <summary>The entries of the subtree below baseDn, the base included, that match the filter.</summary>
+    /// <summary>
+    /// The entries of the subtree below baseDn, the base included, that match the filter. The base
+    /// entry has been bound by the searcher's root, which throws when it is missing.
+    /// </summary>
     public static List<LdifEntry> Search(string baseDn, string filter)
     {
         var root = Normalize(baseDn);
-        var entries = Load();
-        if (!entries.Any(e => Normalize(e.DistinguishedName).Equals(root, StringComparison.OrdinalIgnoreCase)))
-        {
-            throw new COMException($"There is no such object on the server: {baseDn}");
-        }
-
         var position = 0;
         var matcher = ParseFilter(filter.Trim(), ref position);
-        return entries
-            .Where(e => Normalize(e.DistinguishedName).Equals(root, StringComparison.OrdinalIgnoreCase) ||
-                        Normalize(e.DistinguishedName).EndsWith("," + root, StringComparison.OrdinalIgnoreCase))
+        return Load()
+            .Where(e => Normalize(e.DistinguishedName) is var dn &&
+                        (dn.Equals(root, StringComparison.OrdinalIgnoreCase) || dn.EndsWith("," + root, StringComparison.OrdinalIgnoreCase)))
             .Where(matcher)
             .ToList();
     }
