@@ -725,9 +725,12 @@ namespace PKI_Auditor.Services
                 // Parse the certificate
                 var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateBytes);
                 
-                // For an RSA key this is the modulus length in bits. For example, 4096 >= 2048 is
-                // compliant and 1024 is not.
-                var keySize = certificate.PublicKey.Key.KeySize;
+                // For an RSA key this is the modulus length in bits, for an elliptic-curve key the
+                // curve size. For example, 4096 >= 2048 is compliant and 1024 is not.
+                using var publicKey = (System.Security.Cryptography.AsymmetricAlgorithm?)certificate.PublicKey.GetRSAPublicKey()
+                    ?? (System.Security.Cryptography.AsymmetricAlgorithm?)certificate.PublicKey.GetDSAPublicKey() ?? certificate.PublicKey.GetECDsaPublicKey()
+                    ?? throw new NotSupportedException($"Unsupported public key algorithm {certificate.PublicKey.Oid.FriendlyName}");
+                var keySize = publicKey.KeySize;
                 var subject = certificate.Subject;
                 var issuer = certificate.Issuer;
                 var thumbprint = certificate.Thumbprint;
@@ -816,10 +819,14 @@ namespace PKI_Auditor.Services
                         continue;
                     }
                     
-                    // Only a single-valued byte[] is accepted. When the attribute holds several
-                    // certificates, Value is not a byte[], so the cast gives null and the next
-                    // path is tried.
-                    var certificateValues = entry.Properties["cACertificate"].Value as byte[];
+                    // A renewed CA holds several certificates in the attribute, and Value is then
+                    // an object[]; the certificate valid longest is the CA's current one.
+                    var value = entry.Properties["cACertificate"].Value;
+                    var certificateValues = value as byte[] ?? (value as object[])?.OfType<byte[]>().MaxBy(bytes =>
+                    {
+                        using var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(bytes);
+                        return certificate.NotAfter;
+                    });
                     
                     if (certificateValues != null && certificateValues.Length > 0)
                     {

@@ -933,14 +933,14 @@ namespace PKI_Auditor.Services
             // Basic template resolution - replace common placeholders
             var resolvedUrl = templateUrl;
             
-            // Replace <ServerDNSName> with the CA's computer name or the CA name
-            resolvedUrl = resolvedUrl.Replace("<ServerDNSName>", ca.ComputerName ?? ca.Name);
+            // Replace <ServerDNSName> with the CA's DNS host name or the CA name
+            resolvedUrl = resolvedUrl.Replace("<ServerDNSName>", ca.DNSName ?? ca.Name);
             
-            // Replace <CAName> with the CA name
-            resolvedUrl = resolvedUrl.Replace("<CAName>", ca.Name);
+            // Replace <CAName> with the CA name; the CA writes it as <CaName>
+            resolvedUrl = resolvedUrl.Replace("<CAName>", ca.Name, StringComparison.OrdinalIgnoreCase);
             
-            // Replace <CertificateName> with a generic certificate name (for testing purposes)
-            resolvedUrl = resolvedUrl.Replace("<CertificateName>", "certificate");
+            // <CertificateName> is the renewal suffix, such as (1), which is empty for the CA's first certificate
+            resolvedUrl = resolvedUrl.Replace("<CertificateName>", "");
             
             // Remove any remaining ellipsis (...)
             resolvedUrl = resolvedUrl.Replace("...", "");

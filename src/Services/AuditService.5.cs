@@ -338,9 +338,9 @@ namespace PKI_Auditor.Services
                         }
                     }
                     
-                    // Handle URI on its own line
+                    // Handle URI on its own line; the colon of its scheme does not make it a key
                     if (currentEntry != null && string.IsNullOrEmpty(currentEntry.Uri) && 
-                        !trimmedLine.Contains(":") && !string.IsNullOrWhiteSpace(trimmedLine))
+                        (!trimmedLine.Contains(":") || trimmedLine.Contains("://")) && !string.IsNullOrWhiteSpace(trimmedLine))
                     {
                         currentEntry.Uri = trimmedLine;
                     }
@@ -362,8 +362,8 @@ namespace PKI_Auditor.Services
         {
             // Replace common template variables with actual values
             return templateUrl
-                .Replace("<ServerDNSName>", ca.ComputerName ?? ca.Name)
-                .Replace("<CAName>", ca.Name)
+                .Replace("<ServerDNSName>", ca.DNSName ?? ca.Name)
+                .Replace("<CAName>", ca.Name, StringComparison.OrdinalIgnoreCase)
                 .Replace("<CRLNameSuffix>", "")
                 .Replace("<DeltaCRLAllowed>", "")
                 .Replace("...", "") // Remove ellipsis

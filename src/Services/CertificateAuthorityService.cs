@@ -18,26 +18,26 @@ namespace PKI_Auditor.Services
 
             try
             {
-                // The Active Directory domain's naming context is read from RootDSE and appended
-                // to each configuration path below.
+                // The forest's configuration naming context is read from RootDSE and ends each
+                // path below, so a child domain searches the same configuration as the forest root.
                 using var rootDSE = new DirectoryEntry("LDAP://RootDSE");
-                string? defaultNamingContext = rootDSE.Properties["defaultNamingContext"].Value?.ToString();
+                string? configurationNamingContext = rootDSE.Properties["configurationNamingContext"].Value?.ToString();
 
-                if (string.IsNullOrEmpty(defaultNamingContext))
+                if (string.IsNullOrEmpty(configurationNamingContext))
                 {
                     // Thrown inside the outer try, so it reaches callers wrapped again with the
                     // "Failed to discover" prefix.
-                    throw new InvalidOperationException("Could not retrieve default naming context from Active Directory");
+                    throw new InvalidOperationException("Could not retrieve configuration naming context from Active Directory");
                 }
 
-                Console.WriteLine($"Default Naming Context: {defaultNamingContext}");
+                Console.WriteLine($"Configuration Naming Context: {configurationNamingContext}");
 
                 // Try multiple possible LDAP paths for Certificate Authorities
                 string[] ldapPaths = new[]
                 {
-                    $"CN=Enrollment Services,CN=Public Key Services,CN=Services,CN=Configuration,{defaultNamingContext}",
-                    $"CN=Certification Authorities,CN=Public Key Services,CN=Services,CN=Configuration,{defaultNamingContext}",
-                    $"CN=Configuration,{defaultNamingContext}"
+                    $"CN=Enrollment Services,CN=Public Key Services,CN=Services,{configurationNamingContext}",
+                    $"CN=Certification Authorities,CN=Public Key Services,CN=Services,{configurationNamingContext}",
+                    configurationNamingContext
                 };
 
                 // The containers are tried from most specific to the whole configuration
@@ -59,17 +59,17 @@ namespace PKI_Auditor.Services
                         searcher.PropertiesToLoad.Add("dNSHostName");
                         searcher.PropertiesToLoad.Add("distinguishedName");
 
-                        var results = searcher.FindAll();
+                        using var results = searcher.FindAll();
                         Console.WriteLine($"Found {results.Count} Certificate Authorities in this container");
 
                         foreach (SearchResult result in results)
                         {
                             // Each property is read at index 0, so only the first value of a
-                            // multi-valued attribute is kept.
+                            // multi-valued attribute is kept. A CA object may lack dNSHostName.
                             var ca = new CertificateAuthority
                             {
                                 Name = result.Properties["cn"][0]?.ToString() ?? string.Empty,
-                                DNSName = result.Properties["dNSHostName"][0]?.ToString() ?? string.Empty,
+                                DNSName = result.Properties["dNSHostName"].Count > 0 ? result.Properties["dNSHostName"][0]?.ToString() ?? string.Empty : string.Empty,
                                 DistinguishedName = result.Properties["distinguishedName"][0]?.ToString() ?? string.Empty
                             };
 

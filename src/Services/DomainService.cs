@@ -5,32 +5,38 @@ using System.Linq;
 namespace PKI_Auditor.Services
 {
     /// <summary>
-    /// Reads the domain's naming context from RootDSE, for the services that build LDAP paths.
+    /// Reads the naming contexts from RootDSE, for the services that build LDAP paths.
     /// </summary>
     public class DomainService : IDomainService
     {
         public string GetDomainNamingContext()
         {
-            using var rootDSE = new DirectoryEntry("LDAP://RootDSE");
-            string? defaultNamingContext = rootDSE.Properties["defaultNamingContext"].Value?.ToString();
-
-            if (string.IsNullOrEmpty(defaultNamingContext))
-            {
-                throw new InvalidOperationException("Could not retrieve default naming context from Active Directory");
-            }
-
-            return defaultNamingContext;
+            return GetNamingContext("defaultNamingContext");
         }
 
         /// <summary>
-        /// The DC= components of the naming context, such as "DC=corp,DC=local".
+        /// The DC= components of the configuration naming context, such as "DC=corp,DC=local": the
+        /// forest root domain's, under which CN=Configuration lies also for a child domain.
         /// </summary>
         public string GetDomainComponents()
         {
-            return string.Join(",", GetDomainNamingContext()
+            return string.Join(",", GetNamingContext("configurationNamingContext")
                 .Split(',')
                 .Select(component => component.Trim())
                 .Where(component => component.StartsWith("DC=", StringComparison.OrdinalIgnoreCase)));
+        }
+
+        private static string GetNamingContext(string attribute)
+        {
+            using var rootDSE = new DirectoryEntry("LDAP://RootDSE");
+            string? namingContext = rootDSE.Properties[attribute].Value?.ToString();
+
+            if (string.IsNullOrEmpty(namingContext))
+            {
+                throw new InvalidOperationException($"Could not retrieve {attribute} from Active Directory");
+            }
+
+            return namingContext;
         }
     }
 }

@@ -37,10 +37,10 @@ namespace PKI_Auditor.Services
                 var evidence = EscapeCsvField(result.Evidence?.Replace("\n", " ").Replace("\r", " "));
                 var recommendation = EscapeCsvField(result.Recommendation?.Replace("\n", " ").Replace("\r", " "));
                 
-                // Only evidence and recommendation pass through EscapeCsvField. Every other value
-                // is written as it stands, and the duration uses TimeSpan's default format.
-                csv.AppendLine($"{result.ControlId},{result.ControlName},{result.Severity},{result.Status}," +
-                              $"{result.CertificateAuthority},{result.ExecutionTime:yyyy-MM-dd HH:mm:ss}," +
+                // Names pass through EscapeCsvField too. The other values are written as they
+                // stand, and the duration uses TimeSpan's default format.
+                csv.AppendLine($"{result.ControlId},{EscapeCsvField(result.ControlName)},{result.Severity},{result.Status}," +
+                              $"{EscapeCsvField(result.CertificateAuthority)},{result.ExecutionTime:yyyy-MM-dd HH:mm:ss}," +
                               $"{result.ExecutionDuration},{evidence},{recommendation}");
             }
             

@@ -7,7 +7,7 @@ namespace PKI_Auditor.Tests;
 public class CAServerTests
 {
     private static CertificateAuthority ServedCA() =>
-        new() { Name = TestPki.CAName, ComputerName = TestPki.Computer, IsReachable = true, ConnectivityMethod = "PowerShell" };
+        new() { Name = TestPki.CAName, DNSName = TestPki.DnsName, ComputerName = TestPki.Computer, IsReachable = true, ConnectivityMethod = "PowerShell" };
 
     [Fact]
     public async Task ConnectivityTestsReachTheServedHostByPowerShellOnly()
@@ -42,10 +42,12 @@ public class CAServerTests
             Assert.True(File.Exists(Path.Combine(directory.AuditResults, $"{id}-{TestPki.CAName}.txt")), id);
         }
         Assert.Contains("WebServer", File.ReadAllText(Path.Combine(directory.AuditResults, $"CA-CONFIG-006-{TestPki.CAName}.json")));
-        Assert.Contains($"URL: {pki.BaseUrl}/CertEnroll/{TestPki.CAName}.crt\n  Status: REACHABLE", results.Single(r => r.ControlId == "CA-OPS-005").Evidence.ReplaceLineEndings("\n"));
+        // The AIA URL's placeholders and the CDP URI written on its own line resolve to the served files.
+        Assert.Contains($"URL: {pki.BaseUrl}/CertEnroll/{TestPki.DnsName}_{TestPki.CAName}.crt\n  Status: REACHABLE", results.Single(r => r.ControlId == "CA-OPS-005").Evidence.ReplaceLineEndings("\n"));
+        Assert.Contains("HTTP CDP/CRL URLs with qualifying flags: 2", results.Single(r => r.ControlId == "CA-OPS-006").Evidence);
         Assert.Contains($"URL: {pki.BaseUrl}/CertEnroll/{TestPki.CAName}.crl\n  Status: REACHABLE", results.Single(r => r.ControlId == "CA-OPS-006").Evidence.ReplaceLineEndings("\n"));
         Assert.Equal(pki.Certificate.RawData, File.ReadAllBytes(Path.Combine(directory.AuditResults, $"CA-OPS-007-{TestPki.CAName}.cer")));
-        Assert.Equal(pki.Crl, File.ReadAllBytes(Path.Combine(directory.AuditResults, $"CA-OPS-008-{TestPki.CAName}.crl")));
+        Assert.Equal(pki.Crl, File.ReadAllBytes(Path.Combine(directory.AuditResults, $"CA-OPS-008-{TestPki.CAName}-2.crl")));
     }
 
     public static TheoryData<string, string, ControlStatus, ControlStatus, string> AuditFilterAndPermissionCases => new()

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using PKI_Auditor.Models;
+using PKI_Auditor.Services;
 using Xunit;
 
 namespace PKI_Auditor.Tests;
@@ -76,5 +77,21 @@ public class FullAuditTests
 
         Assert.Contains("=== PKI TRUST AUDITOR SUMMARY REPORT ===", console.ToString());
         Assert.Contains($"{TestPki.UnreachableCAName} (nohost)", console.ToString());
+    }
+
+    [Fact]
+    public async Task CsvQuotesNamesThatHoldACommaOrAQuote()
+    {
+        using var directory = new WorkingDirectory();
+        var report = new AuditReport { ControlResults = { new AuditControlResult
+        {
+            ControlId = "CA-OPS-001", ControlName = "CertSvc Service Status, CA01", Severity = Severity.Medium, Status = ControlStatus.Success,
+            CertificateAuthority = "Corp \"East\" CA", Evidence = "Running"
+        } } };
+        var file = Path.Combine(directory.Path, "report.csv");
+
+        await new ReportService().SaveReportAsCsv(report, file);
+
+        Assert.StartsWith("CA-OPS-001,\"CertSvc Service Status, CA01\",Medium,Success,\"Corp \"\"East\"\" CA\",", File.ReadAllLines(file)[1]);
     }
 }

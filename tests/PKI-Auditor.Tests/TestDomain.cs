@@ -22,7 +22,7 @@ public static class TestDomain
     public static string Ldif(string[] userGroups, string container = "Enrollment Services",
         string objectClass = "pKIEnrollmentService", params (string Name, string DnsName, byte[] Certificate)[] cas)
     {
-        var ldif = Entry("", $"defaultNamingContext: {NamingContext}")
+        var ldif = Entry("", $"defaultNamingContext: {NamingContext}", $"configurationNamingContext: CN=Configuration,{NamingContext}")
             + Entry(NamingContext, "objectClass: domain")
             + Entry($"CN={Environment.UserName},CN=Users,{NamingContext}",
                 new[] { "objectClass: top", "objectClass: user", $"sAMAccountName: {Environment.UserName}" }

@@ -17,6 +17,7 @@ public sealed class TestPki : IDisposable
 {
     public const string CAName = "Test-Issuing-CA";
     public const string Computer = "cahost";
+    public const string DnsName = Computer + ".test.local";
     public const string UnreachableCAName = "Test-Branch-CA";
 
     public const string AuditFilterAll = "  AuditFilter REG_DWORD = 7f (127)";
@@ -67,7 +68,7 @@ public sealed class TestPki : IDisposable
 
         directory.UseDirectory(TestDomain.Ldif(new[] { "Domain Admins" }, cas: new[]
         {
-            (CAName, $"{Computer}.test.local", Certificate.RawData),
+            (CAName, DnsName, Certificate.RawData),
             (UnreachableCAName, "nohost.test.local", Certificate.RawData)
         }));
 
@@ -110,7 +111,7 @@ public sealed class TestPki : IDisposable
             AddToCertificateAia AddToCertificateOcsp Uri
             ------------------- -------------------- ---
                           False                False ldap:///CN=<CATruncatedName>,CN=AIA,<ConfigurationContainer>
-                           True                False {BaseUrl}/CertEnroll/{CAName}.crt
+                           True                False {BaseUrl}/CertEnroll/<ServerDNSName>_<CaName><CertificateName>.crt
             ### Get-CACrlDistributionPoint | Format-List
             PublishToServer      : False
             PublishDeltaToServer : False
@@ -119,6 +120,15 @@ public sealed class TestPki : IDisposable
             AddToCrlCdp          : False
             AddToCrlIdp          : False
             Uri                  : {BaseUrl}/CertEnroll/{CAName}.crl
+
+            PublishToServer      : False
+            PublishDeltaToServer : False
+            AddToCertificateCdp  : False
+            AddToFreshestCrl     : False
+            AddToCrlCdp          : False
+            AddToCrlIdp          : True
+            Uri                  :
+                                   {BaseUrl}/CertEnroll/<CaName><CRLNameSuffix><DeltaCRLAllowed>.crl
             ### Get-Content C:\Windows\CAPolicy.inf
             [Certsrv_Server]
             RenewalKeyLength=2048
@@ -147,7 +157,7 @@ public sealed class TestPki : IDisposable
 
             var body = context.Request.Url!.AbsolutePath switch
             {
-                $"/CertEnroll/{CAName}.crt" => Certificate.RawData,
+                $"/CertEnroll/{CAName}.crt" or $"/CertEnroll/{DnsName}_{CAName}.crt" => Certificate.RawData,
                 $"/CertEnroll/{CAName}.crl" => Crl,
                 _ => null
             };
