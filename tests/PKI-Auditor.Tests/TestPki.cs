@@ -157,7 +157,7 @@ public sealed class TestPki : IDisposable
 
             var body = context.Request.Url!.AbsolutePath switch
             {
-                $"/CertEnroll/{CAName}.crt" or $"/CertEnroll/{DnsName}_{CAName}.crt" => Certificate.RawData,
+                $"/CertEnroll/{DnsName}_{CAName}.crt" => Certificate.RawData,
                 $"/CertEnroll/{CAName}.crl" => Crl,
                 _ => null
             };
