@@ -165,7 +165,6 @@ namespace PKI_Auditor.Services
                     result.Recommendation = $"Reissue CA certificate: {string.Join(", ", failures)}.";
                 }
 
-                // ✅ SAVE EVIDENCE TO FILE
                 SaveControlEvidence(result);
                 return result;
             }
@@ -310,14 +309,8 @@ namespace PKI_Auditor.Services
                         // A certificate carrying several AIA extensions adds one entry per
                         // extension below, and each entry adds to the reported count.
                         hasAIAExtension = true;
-                        var aiaExtension = extension as System.Security.Cryptography.X509Certificates.X509Extension;
-                        if (aiaExtension != null)
-                        {
-                            // Parse AIA extension to get URLs
-                            var aiaData = aiaExtension.RawData;
-                            // This is a simplified check - in production, you'd parse the ASN.1 structure
-                            aiaExtensions.Add("AIA extension present (URL parsing not implemented)");
-                        }
+                        // This is a simplified check - in production, you'd parse the ASN.1 structure
+                        aiaExtensions.Add("AIA extension present (URL parsing not implemented)");
                     }
                 }
 
@@ -395,7 +388,6 @@ namespace PKI_Auditor.Services
                     result.Recommendation = "Configure AIA extension with proper URLs for certificate validation and revocation checking.";
                 }
 
-                // ✅ SAVE EVIDENCE TO FILE
                 SaveControlEvidence(result);
                 return result;
             }
@@ -528,14 +520,8 @@ namespace PKI_Auditor.Services
                     if (extension.Oid?.Value == "2.5.29.31") // CRL Distribution Points OID
                     {
                         hasCDPExtension = true;
-                        var cdpExtension = extension as System.Security.Cryptography.X509Certificates.X509Extension;
-                        if (cdpExtension != null)
-                        {
-                            // Parse CDP extension to get URLs
-                            var cdpData = cdpExtension.RawData;
-                            // This is a simplified check - in production, you'd parse the ASN.1 structure
-                            cdpExtensions.Add("CDP extension present (URL parsing not implemented)");
-                        }
+                        // This is a simplified check - in production, you'd parse the ASN.1 structure
+                        cdpExtensions.Add("CDP extension present (URL parsing not implemented)");
                     }
                 }
 
@@ -607,7 +593,6 @@ namespace PKI_Auditor.Services
                     result.Recommendation = "Configure CDP extension with proper URLs for certificate revocation checking.";
                 }
 
-                // ✅ SAVE EVIDENCE TO FILE
                 SaveControlEvidence(result);
                 return result;
             }
@@ -811,7 +796,6 @@ namespace PKI_Auditor.Services
                     result.Recommendation = "Fix accessibility issues for HTTP AIA URLs or update AIA configuration.";
                 }
 
-                // ✅ SAVE EVIDENCE TO FILE
                 SaveControlEvidence(result);
                 return result;
             }

@@ -572,8 +572,7 @@ namespace PKI_Auditor.Services
             {
                 // Test WMI connectivity by trying to connect via WMI
                 _connectivityService.TestCertificateAuthorityConnectivity(ca);
-                var endTime = DateTime.Now;
-                result.ExecutionDuration = endTime - startTime;
+                result.ExecutionDuration = DateTime.Now - startTime;
 
                 // The CA object now contains the actual connectivity test results
                 result.Evidence = $"Connectivity Method: {ca.ConnectivityMethod}, Reachable: {ca.IsReachable}";
@@ -618,8 +617,7 @@ namespace PKI_Auditor.Services
             {
                 // Test PowerShell connectivity
                 _connectivityService.TestCertificateAuthorityConnectivity(ca);
-                var endTime = DateTime.Now;
-                result.ExecutionDuration = endTime - startTime;
+                result.ExecutionDuration = DateTime.Now - startTime;
 
                 // The CA object now contains the actual connectivity test results
                 result.Evidence = $"Connectivity Method: {ca.ConnectivityMethod}, Reachable: {ca.IsReachable}";
@@ -822,16 +820,16 @@ namespace PKI_Auditor.Services
                     // A renewed CA holds several certificates in the attribute, and Value is then
                     // an object[]; the certificate valid longest is the CA's current one.
                     var value = entry.Properties["cACertificate"].Value;
-                    var certificateValues = value as byte[] ?? (value as object[])?.OfType<byte[]>().MaxBy(bytes =>
+                    var certificateData = value as byte[] ?? (value as object[])?.OfType<byte[]>().MaxBy(bytes =>
                     {
                         using var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(bytes);
                         return certificate.NotAfter;
                     });
                     
-                    if (certificateValues != null && certificateValues.Length > 0)
+                    if (certificateData != null && certificateData.Length > 0)
                     {
                         Console.WriteLine($"Successfully retrieved certificate for CA '{caName}' from: {path}");
-                        return certificateValues;
+                        return certificateData;
                     }
                     else
                     {

@@ -209,28 +209,28 @@ namespace PKI_Auditor.Services
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-006"))
                 {
-                    var ccrvElement = parameters["CA-OPS-006"];
+                    var settingElement = parameters["CA-OPS-006"];
                     
                     // Handle both boolean true/false and numeric 0/1 values
-                    if (ccrvElement.ValueKind == JsonValueKind.String)
+                    if (settingElement.ValueKind == JsonValueKind.String)
                     {
-                        if (bool.TryParse(ccrvElement.GetString(), out bool boolValue))
+                        if (bool.TryParse(settingElement.GetString(), out bool boolValue))
                         {
                             Console.WriteLine($"Read CDP/CRL reachability validation setting from parameters.json: {boolValue}");
                             return boolValue;
                         }
                     }
-                    else if (ccrvElement.ValueKind == JsonValueKind.Number)
+                    else if (settingElement.ValueKind == JsonValueKind.Number)
                     {
                         // Any nonzero integer means enabled. A fractional number or one outside
                         // the int range makes GetInt32 throw, and the catch then returns true.
-                        bool boolValue = ccrvElement.GetInt32() != 0;
+                        bool boolValue = settingElement.GetInt32() != 0;
                         Console.WriteLine($"Read CDP/CRL reachability validation setting from parameters.json: {boolValue}");
                         return boolValue;
                     }
-                    else if (ccrvElement.ValueKind == JsonValueKind.True || ccrvElement.ValueKind == JsonValueKind.False)
+                    else if (settingElement.ValueKind == JsonValueKind.True || settingElement.ValueKind == JsonValueKind.False)
                     {
-                        bool boolValue = ccrvElement.GetBoolean();
+                        bool boolValue = settingElement.GetBoolean();
                         Console.WriteLine($"Read CDP/CRL reachability validation setting from parameters.json: {boolValue}");
                         return boolValue;
                     }
@@ -597,26 +597,26 @@ namespace PKI_Auditor.Services
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-007"))
                 {
-                    var ccdeElement = parameters["CA-OPS-007"];
+                    var settingElement = parameters["CA-OPS-007"];
                     
                     // Handle both boolean true/false and numeric 0/1 values
-                    if (ccdeElement.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (settingElement.ValueKind == System.Text.Json.JsonValueKind.String)
                     {
-                        if (bool.TryParse(ccdeElement.GetString(), out bool boolValue))
+                        if (bool.TryParse(settingElement.GetString(), out bool boolValue))
                         {
                             Console.WriteLine($"Read AIA certificate validation setting from parameters.json: {boolValue}");
                             return boolValue;
                         }
                     }
-                    else if (ccdeElement.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    else if (settingElement.ValueKind == System.Text.Json.JsonValueKind.Number)
                     {
-                        bool boolValue = ccdeElement.GetInt32() != 0;
+                        bool boolValue = settingElement.GetInt32() != 0;
                         Console.WriteLine($"Read AIA certificate validation setting from parameters.json: {boolValue}");
                         return boolValue;
                     }
-                    else if (ccdeElement.ValueKind == System.Text.Json.JsonValueKind.True || ccdeElement.ValueKind == System.Text.Json.JsonValueKind.False)
+                    else if (settingElement.ValueKind == System.Text.Json.JsonValueKind.True || settingElement.ValueKind == System.Text.Json.JsonValueKind.False)
                     {
-                        bool boolValue = ccdeElement.GetBoolean();
+                        bool boolValue = settingElement.GetBoolean();
                         Console.WriteLine($"Read AIA certificate validation setting from parameters.json: {boolValue}");
                         return boolValue;
                     }
@@ -916,26 +916,26 @@ namespace PKI_Auditor.Services
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-008"))
                 {
-                    var ccdeElement = parameters["CA-OPS-008"];
+                    var settingElement = parameters["CA-OPS-008"];
                     
                     // Handle both boolean true/false and numeric 0/1 values
-                    if (ccdeElement.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (settingElement.ValueKind == System.Text.Json.JsonValueKind.String)
                     {
-                        if (bool.TryParse(ccdeElement.GetString(), out bool boolValue))
+                        if (bool.TryParse(settingElement.GetString(), out bool boolValue))
                         {
                             Console.WriteLine($"Read CRL download validation setting from parameters.json: {boolValue}");
                             return boolValue;
                         }
                     }
-                    else if (ccdeElement.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    else if (settingElement.ValueKind == System.Text.Json.JsonValueKind.Number)
                     {
-                        bool boolValue = ccdeElement.GetInt32() != 0;
+                        bool boolValue = settingElement.GetInt32() != 0;
                         Console.WriteLine($"Read CRL download validation setting from parameters.json: {boolValue}");
                         return boolValue;
                     }
-                    else if (ccdeElement.ValueKind == System.Text.Json.JsonValueKind.True || ccdeElement.ValueKind == System.Text.Json.JsonValueKind.False)
+                    else if (settingElement.ValueKind == System.Text.Json.JsonValueKind.True || settingElement.ValueKind == System.Text.Json.JsonValueKind.False)
                     {
-                        bool boolValue = ccdeElement.GetBoolean();
+                        bool boolValue = settingElement.GetBoolean();
                         Console.WriteLine($"Read CRL download validation setting from parameters.json: {boolValue}");
                         return boolValue;
                     }
