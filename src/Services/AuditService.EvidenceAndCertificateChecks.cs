@@ -440,17 +440,17 @@ namespace PKI_Auditor.Services
                 string json = File.ReadAllText(paramsPath);
                 // The top level must be a JSON object. Any other shape, or malformed JSON, throws
                 // and is caught below, and the defaults are used.
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
 
                 if (parameters != null && parameters.ContainsKey("CA-CRYPTO-002"))
                 {
                     var jsonArray = parameters["CA-CRYPTO-002"];
-                    if (jsonArray.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (jsonArray.ValueKind == JsonValueKind.Array)
                     {
                         var values = new List<string>();
                         foreach (var item in jsonArray.EnumerateArray())
                         {
-                            if (item.ValueKind == System.Text.Json.JsonValueKind.String)
+                            if (item.ValueKind == JsonValueKind.String)
                             {
                                 values.Add(item.GetString() ?? "");
                             }
@@ -492,17 +492,17 @@ namespace PKI_Auditor.Services
                 }
 
                 string json = File.ReadAllText(paramsPath);
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
 
                 if (parameters != null && parameters.ContainsKey("CA-CRYPTO-003"))
                 {
                     var jsonArray = parameters["CA-CRYPTO-003"];
-                    if (jsonArray.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (jsonArray.ValueKind == JsonValueKind.Array)
                     {
                         var values = new List<string>();
                         foreach (var item in jsonArray.EnumerateArray())
                         {
-                            if (item.ValueKind == System.Text.Json.JsonValueKind.String)
+                            if (item.ValueKind == JsonValueKind.String)
                             {
                                 values.Add(item.GetString() ?? "");
                             }
@@ -708,19 +708,19 @@ namespace PKI_Auditor.Services
                 string json = File.ReadAllText(paramsPath);
                 // The top level must be a JSON object here too; malformed JSON falls to the catch
                 // and the default constraints.
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
 
                 if (parameters != null && parameters.ContainsKey("CA-CRYPTO-004"))
                 {
                     // The constraints are given as a string array: the CA flag word first, then
                     // the path length.
                     var jsonArray = parameters["CA-CRYPTO-004"];
-                    if (jsonArray.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (jsonArray.ValueKind == JsonValueKind.Array)
                     {
                         var values = new List<string>();
                         foreach (var item in jsonArray.EnumerateArray())
                         {
-                            if (item.ValueKind == System.Text.Json.JsonValueKind.String)
+                            if (item.ValueKind == JsonValueKind.String)
                             {
                                 values.Add(item.GetString() ?? "");
                             }

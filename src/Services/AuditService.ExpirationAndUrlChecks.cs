@@ -83,7 +83,7 @@ namespace PKI_Auditor.Services
                 }
 
                 // Parse the certificate
-                var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBytes);
+                var cert = new X509Certificate2(certBytes);
                 
                 var subject = cert.Subject;
                 var issuer = cert.Issuer;
@@ -199,17 +199,17 @@ namespace PKI_Auditor.Services
                 var json = File.ReadAllText(parametersPath);
                 // Invalid JSON, or a root that is not an object, makes Deserialize throw. The
                 // catch below then returns the defaults instead of failing the control.
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-002"))
                 {
                     var controlParams = parameters["CA-OPS-002"];
-                    if (controlParams.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (controlParams.ValueKind == JsonValueKind.Array)
                     {
                         var values = new List<string>();
                         foreach (var item in controlParams.EnumerateArray())
                         {
-                            if (item.ValueKind == System.Text.Json.JsonValueKind.String)
+                            if (item.ValueKind == JsonValueKind.String)
                             {
                                 values.Add(item.GetString() ?? "");
                             }
@@ -288,7 +288,7 @@ namespace PKI_Auditor.Services
                 }
 
                 // Parse the certificate
-                var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBytes);
+                var cert = new X509Certificate2(certBytes);
                 
                 var subject = cert.Subject;
                 var issuer = cert.Issuer;
@@ -419,12 +419,12 @@ namespace PKI_Auditor.Services
                 }
 
                 var json = File.ReadAllText(parametersPath);
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-003"))
                 {
                     var controlParams = parameters["CA-OPS-003"];
-                    if (controlParams.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (controlParams.ValueKind == JsonValueKind.String)
                     {
                         var settingValue = controlParams.GetString();
                         // bool.TryParse accepts "true" or "false" in any letter case, with
@@ -436,7 +436,7 @@ namespace PKI_Auditor.Services
                             return result;
                         }
                     }
-                    else if (controlParams.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    else if (controlParams.ValueKind == JsonValueKind.Number)
                     {
                         // Any non-zero integer means true. A non-integer number such as 1.5, or
                         // one outside the Int32 range, makes GetInt32 throw. The catch then
@@ -501,7 +501,7 @@ namespace PKI_Auditor.Services
                 }
 
                 // Parse the certificate
-                var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBytes);
+                var cert = new X509Certificate2(certBytes);
                 
                 var subject = cert.Subject;
                 var issuer = cert.Issuer;
@@ -623,12 +623,12 @@ namespace PKI_Auditor.Services
                 }
 
                 var json = File.ReadAllText(parametersPath);
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-004"))
                 {
                     var controlParams = parameters["CA-OPS-004"];
-                    if (controlParams.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (controlParams.ValueKind == JsonValueKind.String)
                     {
                         var settingValue = controlParams.GetString();
                         if (bool.TryParse(settingValue, out var result))
@@ -637,7 +637,7 @@ namespace PKI_Auditor.Services
                             return result;
                         }
                     }
-                    else if (controlParams.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    else if (controlParams.ValueKind == JsonValueKind.Number)
                     {
                         var boolValue = controlParams.GetInt32() != 0;
                         Console.WriteLine($"Read CDP validation setting from parameters.json: {boolValue}");
@@ -826,12 +826,12 @@ namespace PKI_Auditor.Services
                 }
 
                 var json = File.ReadAllText(parametersPath);
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json);
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-005"))
                 {
                     var controlParams = parameters["CA-OPS-005"];
-                    if (controlParams.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (controlParams.ValueKind == JsonValueKind.String)
                     {
                         var settingValue = controlParams.GetString();
                         if (bool.TryParse(settingValue, out var result))
@@ -840,7 +840,7 @@ namespace PKI_Auditor.Services
                             return result;
                         }
                     }
-                    else if (controlParams.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    else if (controlParams.ValueKind == JsonValueKind.Number)
                     {
                         var boolValue = controlParams.GetInt32() != 0;
                         Console.WriteLine($"Read AIA reachability validation setting from parameters.json: {boolValue}");

@@ -53,7 +53,7 @@ namespace PKI_Auditor.Services
                 // This control reads the JSON evidence written by CA-CONFIG-006 for the same CA,
                 // so CA-CONFIG-006 must run first. The missing-file case is reported as Error
                 // rather than Failure because nothing was evaluated.
-                if (!System.IO.File.Exists(configFilePath))
+                if (!File.Exists(configFilePath))
                 {
                     result.Status = ControlStatus.Error;
                     result.Evidence = $"CA-CONFIG-006 JSON file not found for {ca.Name}. Run CA-CONFIG-006 first.";
@@ -63,7 +63,7 @@ namespace PKI_Auditor.Services
                     return result;
                 }
 
-                var jsonContent = await System.IO.File.ReadAllTextAsync(configFilePath);
+                var jsonContent = await File.ReadAllTextAsync(configFilePath);
                 
                 // Parse Template Enrollee Supplies Subject Flags from JSON
                 var enrolleeSuppliesSubjectTemplates = ParseTemplateEnrolleeSuppliesSubjectFromJson(jsonContent);
@@ -180,7 +180,7 @@ namespace PKI_Auditor.Services
                 
                 // CA-TEMPLATE-004 depends on the same CA-CONFIG-006 JSON file, so it has the same
                 // ordering requirement.
-                if (!System.IO.File.Exists(configFilePath))
+                if (!File.Exists(configFilePath))
                 {
                     result.Status = ControlStatus.Error;
                     result.Evidence = $"CA-CONFIG-006 JSON file not found for {ca.Name}. Run CA-CONFIG-006 first.";
@@ -190,7 +190,7 @@ namespace PKI_Auditor.Services
                     return result;
                 }
 
-                var jsonContent = await System.IO.File.ReadAllTextAsync(configFilePath);
+                var jsonContent = await File.ReadAllTextAsync(configFilePath);
                 
                 // Parse template CSP information from JSON
                 var templateCSPs = ParseTemplateCSPsFromJson(jsonContent);
@@ -655,14 +655,14 @@ namespace PKI_Auditor.Services
             {
                 // The file is resolved against the process working directory, not the executable's
                 // folder. Running from another directory silently falls back to the default.
-                var parametersFilePath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "parameters.json");
-                if (!System.IO.File.Exists(parametersFilePath))
+                var parametersFilePath = Path.Combine(Directory.GetCurrentDirectory(), "parameters.json");
+                if (!File.Exists(parametersFilePath))
                 {
                     Console.WriteLine("Warning: parameters.json not found, using default minimum key size of 2048 bits");
                     return 2048; // Default fallback
                 }
 
-                var jsonContent = System.IO.File.ReadAllText(parametersFilePath);
+                var jsonContent = File.ReadAllText(parametersFilePath);
                 var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(jsonContent);
 
                 if (parameters != null && parameters.ContainsKey("CA-CRYPTO-001"))
@@ -855,16 +855,16 @@ namespace PKI_Auditor.Services
         {
             try
             {
-                var auditResultsPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "Audit-Results");
+                var auditResultsPath = Path.Combine(Directory.GetCurrentDirectory(), "Audit-Results");
                 
-                if (!System.IO.Directory.Exists(auditResultsPath))
+                if (!Directory.Exists(auditResultsPath))
                 {
                     return null;
                 }
                 
                 // Only files ending in "-{caName}.cer" are considered, so the saved name must
                 // embed the CA name exactly as passed here.
-                var existingFiles = System.IO.Directory.GetFiles(auditResultsPath, $"*-{caName}.cer");
+                var existingFiles = Directory.GetFiles(auditResultsPath, $"*-{caName}.cer");
                 
                 if (!existingFiles.Any())
                 {
@@ -875,11 +875,11 @@ namespace PKI_Auditor.Services
                 var certFile = existingFiles.FirstOrDefault(f => f.Contains("CA-CRYPTO-001"));
                 if (certFile != null)
                 {
-                    return await System.IO.File.ReadAllBytesAsync(certFile);
+                    return await File.ReadAllBytesAsync(certFile);
                 }
                 
                 // If no CA-CRYPTO-001 file, use any available certificate file
-                return await System.IO.File.ReadAllBytesAsync(existingFiles.First());
+                return await File.ReadAllBytesAsync(existingFiles.First());
             }
             catch (Exception ex)
             {

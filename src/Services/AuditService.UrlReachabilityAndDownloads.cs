@@ -205,7 +205,7 @@ namespace PKI_Auditor.Services
                 }
                 
                 string jsonContent = File.ReadAllText(parametersPath);
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(jsonContent);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(jsonContent);
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-006"))
                 {
@@ -593,14 +593,14 @@ namespace PKI_Auditor.Services
                 }
                 
                 string jsonContent = File.ReadAllText(parametersPath);
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(jsonContent);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(jsonContent);
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-007"))
                 {
                     var settingElement = parameters["CA-OPS-007"];
                     
                     // Handle both boolean true/false and numeric 0/1 values
-                    if (settingElement.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (settingElement.ValueKind == JsonValueKind.String)
                     {
                         if (bool.TryParse(settingElement.GetString(), out bool boolValue))
                         {
@@ -608,13 +608,13 @@ namespace PKI_Auditor.Services
                             return boolValue;
                         }
                     }
-                    else if (settingElement.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    else if (settingElement.ValueKind == JsonValueKind.Number)
                     {
                         bool boolValue = settingElement.GetInt32() != 0;
                         Console.WriteLine($"Read AIA certificate validation setting from parameters.json: {boolValue}");
                         return boolValue;
                     }
-                    else if (settingElement.ValueKind == System.Text.Json.JsonValueKind.True || settingElement.ValueKind == System.Text.Json.JsonValueKind.False)
+                    else if (settingElement.ValueKind == JsonValueKind.True || settingElement.ValueKind == JsonValueKind.False)
                     {
                         bool boolValue = settingElement.GetBoolean();
                         Console.WriteLine($"Read AIA certificate validation setting from parameters.json: {boolValue}");
@@ -912,14 +912,14 @@ namespace PKI_Auditor.Services
                 }
                 
                 string jsonContent = File.ReadAllText(parametersPath);
-                var parameters = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(jsonContent);
+                var parameters = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(jsonContent);
                 
                 if (parameters != null && parameters.ContainsKey("CA-OPS-008"))
                 {
                     var settingElement = parameters["CA-OPS-008"];
                     
                     // Handle both boolean true/false and numeric 0/1 values
-                    if (settingElement.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (settingElement.ValueKind == JsonValueKind.String)
                     {
                         if (bool.TryParse(settingElement.GetString(), out bool boolValue))
                         {
@@ -927,13 +927,13 @@ namespace PKI_Auditor.Services
                             return boolValue;
                         }
                     }
-                    else if (settingElement.ValueKind == System.Text.Json.JsonValueKind.Number)
+                    else if (settingElement.ValueKind == JsonValueKind.Number)
                     {
                         bool boolValue = settingElement.GetInt32() != 0;
                         Console.WriteLine($"Read CRL download validation setting from parameters.json: {boolValue}");
                         return boolValue;
                     }
-                    else if (settingElement.ValueKind == System.Text.Json.JsonValueKind.True || settingElement.ValueKind == System.Text.Json.JsonValueKind.False)
+                    else if (settingElement.ValueKind == JsonValueKind.True || settingElement.ValueKind == JsonValueKind.False)
                     {
                         bool boolValue = settingElement.GetBoolean();
                         Console.WriteLine($"Read CRL download validation setting from parameters.json: {boolValue}");
